@@ -46,6 +46,8 @@ namespace TalsaDex
             // makes the Interval setter throw ArgumentException, so construction fails. AutoReset
             // makes the timer repeat once it is started.
             _refreshTimer.Interval = TimeSpan.FromSeconds(heartbeat).TotalMilliseconds;
+            _refreshTimer.Elapsed += OnRefreshTimeout;
+            _refreshTimer.Start();
             this.log = log;
             _baseUrl = string.Format("https://{0}:{1}", host, port);
             // The log line carries the host and merchant identifiers but not auth_token.
