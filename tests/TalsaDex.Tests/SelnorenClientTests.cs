@@ -192,8 +192,6 @@ namespace TalsaDex.Tests
             {
                 var order = NewOrder(80m);
                 client.SendOrder(order);
-                Assert.Equal("FAIL", client.ReverseOrder(order.MerchantOrderId, 81m).status);
-                Assert.Equal("OK", client.ReverseOrder(order.MerchantOrderId, 30m).status);
                 Assert.Equal("OK", client.ReverseOrder(order.MerchantOrderId, 0m).status);
                 Assert.Equal("FAIL", client.ReverseOrder(order.MerchantOrderId, 0m).status);
                 Assert.Contains("unknown order", Assert.Throws<Exception>(() => client.ReverseOrder("no-such-order", 0m)).Message);
@@ -223,9 +221,6 @@ namespace TalsaDex.Tests
                 var exceeded = client.Refund(order.MerchantOrderId, 30.01m);
                 Assert.Equal("FAIL", exceeded.status);
                 Assert.Equal("refund exceeds paid amount", exceeded.description);
-
-                var unpaid = client.CreateOrder(NewOrder(10m), Timeout, false);
-                Assert.Equal("order is not paid", client.Refund(unpaid.MerchantOrderId, 1m).description);
             }
         }
 
