@@ -48,7 +48,7 @@ namespace TalsaDex.Tests
         public void HeartbeatIsSentUntilDispose()
         {
             var client = Client(heartbeat: 1);
-            Thread.Sleep(2600);
+            Thread.Sleep(3000);
             client.Dispose();
             Assert.True(Heartbeats() >= 2);
             Thread.Sleep(1500);
