@@ -9,12 +9,12 @@ service_log="$(mktemp)"
 bash stubs/run.sh >"$service_log" 2>&1 &
 service_pid=$!
 trap 'kill "$service_pid" 2>/dev/null || true; rm -f "$service_log"' EXIT
+answers() { (exec 3<>"/dev/tcp/localhost/$port") 2>/dev/null; }
 for _ in $(seq 1 60); do
-  if (exec 3<>"/dev/tcp/localhost/$port") 2>/dev/null; then break; fi
-  if ! kill -0 "$service_pid" 2>/dev/null; then break; fi
+  if answers || ! kill -0 "$service_pid" 2>/dev/null; then break; fi
   sleep 0.5
 done
-if ! (exec 3<>"/dev/tcp/localhost/$port") 2>/dev/null; then
+if ! answers; then
   echo "the stand-in service did not answer on port $port" >&2
   cat "$service_log" >&2
   exit 1

@@ -39,6 +39,13 @@ namespace TalsaDex.Tests
             return client.CreateOrder(order, Timeout, true);
         }
 
+        static string PaidOrderId(SelnorenClient client, decimal amount)
+        {
+            var order = NewOrder(amount);
+            client.SendOrder(order);
+            return order.MerchantOrderId;
+        }
+
         int Heartbeats()
         {
             lock (log) return log.Count(l => l.StartsWith("OnRefreshTimeout: Response: ") && l.Contains("OK"));
@@ -190,10 +197,9 @@ namespace TalsaDex.Tests
         {
             using (var client = Client())
             {
-                var order = NewOrder(80m);
-                client.SendOrder(order);
-                Assert.Equal("OK", client.ReverseOrder(order.MerchantOrderId, 0m).status);
-                Assert.Equal("FAIL", client.ReverseOrder(order.MerchantOrderId, 0m).status);
+                var id = PaidOrderId(client, 80m);
+                Assert.Equal("OK", client.ReverseOrder(id, 0m).status);
+                Assert.Equal("FAIL", client.ReverseOrder(id, 0m).status);
                 Assert.Contains("unknown order", Assert.Throws<Exception>(() => client.ReverseOrder("no-such-order", 0m)).Message);
             }
         }
@@ -203,10 +209,9 @@ namespace TalsaDex.Tests
         {
             using (var client = Client())
             {
-                var order = NewOrder(15m);
-                client.SendOrder(order);
-                Assert.True(client.DeleteOrder(order.MerchantOrderId));
-                Assert.False(client.DeleteOrder(order.MerchantOrderId));
+                var id = PaidOrderId(client, 15m);
+                Assert.True(client.DeleteOrder(id));
+                Assert.False(client.DeleteOrder(id));
             }
         }
 
@@ -215,10 +220,9 @@ namespace TalsaDex.Tests
         {
             using (var client = Client())
             {
-                var order = NewOrder(50m);
-                client.SendOrder(order);
-                Assert.Equal("OK", client.Refund(order.MerchantOrderId, 20m).status);
-                var exceeded = client.Refund(order.MerchantOrderId, 30.01m);
+                var id = PaidOrderId(client, 50m);
+                Assert.Equal("OK", client.Refund(id, 20m).status);
+                var exceeded = client.Refund(id, 30.01m);
                 Assert.Equal("FAIL", exceeded.status);
                 Assert.Equal("refund exceeds paid amount", exceeded.description);
             }
