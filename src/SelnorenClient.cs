@@ -864,7 +864,8 @@ namespace TalsaDex
         /// Returns null whenever binding fails, with message explaining why. message is the
         /// "description" field of a JSON error body, or the raw body when that field is absent or
         /// the body is not JSON. Any text containing "not found" is replaced by a fixed prompt to
-        /// check the number. Non-web errors give the full exception text.
+        /// check the number. Other errors, a failure with no response among them, give the full
+        /// exception text.
         /// </summary>
         public SetWriteoffResponse BindCustomer(string order_id, string wallet_id, string phone,Guid? parentOrderId, out string message)
         {
@@ -925,7 +926,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)
@@ -1021,7 +1022,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(GetCustomerMultiBindings));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)
@@ -1094,7 +1095,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(SetWriteOffAmount));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)
@@ -1159,7 +1160,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(MarkClosed));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)
@@ -1227,7 +1228,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(LoyaltyMultiCalculations));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)
@@ -1309,7 +1310,7 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
-                    if (ex is WebException)
+                    if ((ex as WebException)?.Response != null)
                     {
                         var responseStream = (ex as WebException).Response?.GetResponseStream();
                         if (responseStream != null)

@@ -334,7 +334,11 @@ namespace TalsaDex.Tests
                 client.BindCustomer(order.Id, null, AnnaPhone, null, out _);
                 client.SetWriteOffAmount(order.Id, 20, out _);
                 var before = client.GetCustomerInfo(null, AnnaPhone, out _).balance;
-                client.MarkClosed(100m, order.Id, out var message);
+                string message;
+                using (var offline = Client(host: "loyalty.invalid"))
+                    offline.MarkClosed(100m, order.Id, out message);
+                Assert.NotNull(message);
+                client.MarkClosed(100m, order.Id, out message);
                 Assert.Null(message);
                 Assert.Equal(before - 20, client.GetCustomerInfo(null, AnnaPhone, out _).balance);
             }
