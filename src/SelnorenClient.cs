@@ -118,6 +118,7 @@ namespace TalsaDex
                 var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 log("Response: " + result, "CreateOrder");
                 var newOrder = JsonConvert.DeserializeObject<Order>(result);
+                response.Dispose();
                 // For /pos-orders the reply only supplies the new id. The caller's own object is
                 // returned with Id taken from orderId, and the rest of the reply is dropped. A
                 // "null" reply makes newOrder null, which throws here and is logged and rethrown
@@ -127,7 +128,6 @@ namespace TalsaDex
                     order.Id = newOrder.orderId;
                     return order;
                 }
-                response.Dispose();
                 return newOrder;
             }
             catch (Exception ex)
