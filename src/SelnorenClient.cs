@@ -807,9 +807,8 @@ namespace TalsaDex
         }
 
         /// <summary>
-        /// The three-minute value below replaces the 10-second default. Failures after the body is
-        /// written are logged and swallowed, so the caller gets no signal. Failures while opening
-        /// the request stream still throw.
+        /// The three-minute value below replaces the 10-second default. Failures throw: a readable
+        /// error body becomes the exception message, and any other failure is rethrown unchanged.
         /// </summary>
         public void Update(Order order)
         {
@@ -853,10 +852,11 @@ namespace TalsaDex
                     {
 
                         var result = new StreamReader(responseStream).ReadToEnd();
+                        throw new Exception(result);
                     }
                 }
 
-
+                throw;
             }
         }
 

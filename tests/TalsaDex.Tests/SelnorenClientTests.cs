@@ -189,6 +189,7 @@ namespace TalsaDex.Tests
                 var stored = client.GetOrder(order.Id);
                 Assert.Equal("Second cashier", stored.MerchantCashier);
                 Assert.Equal(7, stored.TableNumber);
+                Assert.Contains("unknown order", Assert.Throws<Exception>(() => client.Update(new Order { Id = "no-such-order" })).Message);
             }
         }
 
