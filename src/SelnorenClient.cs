@@ -79,7 +79,7 @@ namespace TalsaDex
             request.Headers.Add("X-Cash-ID: " + merchant_cash);
             // The header text is "Api-Version: 2". WebHeaderCollection.Add splits the string at
             // the colon into name and value. The same form is used in every request below.
-            request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+            request.Headers.Add("Api-Version: 2");
             request.ContentType = "application/json";
             // This later assignment replaces the 10-second value above, so the caller's timeout
             // governs the whole call. It must fit in int milliseconds. Negative values other than
@@ -177,7 +177,7 @@ namespace TalsaDex
             request.Headers.Add("X-Merchant-ID: " + merchant_id);
             request.Headers.Add("X-Store-ID: " + merchant_store);
             request.Headers.Add("X-Cash-ID: " + merchant_cash);
-            request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+            request.Headers.Add("Api-Version: 2");
             request.ContentType = "application/json";
             // The one-minute value replaces the 10-second default set above.
             request.Timeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
@@ -240,7 +240,7 @@ namespace TalsaDex
             request.Headers.Add("X-Merchant-ID: " + merchant_id);
             request.Headers.Add("X-Store-ID: " + merchant_store);
             request.Headers.Add("X-Cash-ID: " + merchant_cash);
-            request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+            request.Headers.Add("Api-Version: 2");
             request.ContentType = "application/json";
             // The one-minute value replaces the 10-second default set above.
             request.Timeout = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
@@ -304,7 +304,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 log("Request (" + request.Method + ") to: " + request.RequestUri, "GetQr");
 
                 var response = request.GetResponse();
@@ -338,7 +338,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 log("Request (" + request.Method + ") to: " + request.RequestUri, "GetOrders");
 
                 var response = request.GetResponse();
@@ -374,7 +374,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 log("Request (" + request.Method + ") to: " + request.RequestUri, "GetOrder");
 
                 var response = request.GetResponse();
@@ -438,7 +438,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 request.ContentType = "application/json";
                 var json = JsonConvert.SerializeObject(new { amount = amount, merchantOrderId = id }, new JsonSerializerSettings
                 {
@@ -489,7 +489,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 request.ContentType = "application/json";
                 var json = JsonConvert.SerializeObject(new { amount = amount, merchantOrderId = id }, new JsonSerializerSettings
                 {
@@ -541,7 +541,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
                     var json = JsonConvert.SerializeObject(new { settingName = "qr", settingValue = qRCode }, new JsonSerializerSettings
                     {
@@ -596,7 +596,7 @@ namespace TalsaDex
                 request.Headers.Add("X-Merchant-ID: " + merchant_id);
                 request.Headers.Add("X-Store-ID: " + merchant_store);
                 request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                request.Headers.Add("Api-Version: 2");
                 request.Headers.Add("plugin-version: " + version);
                 log("Request (" + request.Method + ") to: " + request.RequestUri, "OnRefreshTimeout");
 
@@ -650,7 +650,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
                     log("Request (" + request.Method + ") to: " + request.RequestUri, nameof(FiscalCheckOrderPrint));
                     var response = request.GetResponse();
@@ -771,7 +771,7 @@ namespace TalsaDex
             request.Headers.Add("X-Merchant-ID: " + merchant_id);
             request.Headers.Add("X-Store-ID: " + merchant_store);
             request.Headers.Add("X-Cash-ID: " + merchant_cash);
-            request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+            request.Headers.Add("Api-Version: 2");
             request.ContentType = "application/json";
 
             var json = JsonConvert.SerializeObject(new { amount = sum }, new JsonSerializerSettings
@@ -820,7 +820,7 @@ namespace TalsaDex
             request.Headers.Add("X-Merchant-ID: " + merchant_id);
             request.Headers.Add("X-Store-ID: " + merchant_store);
             request.Headers.Add("X-Cash-ID: " + merchant_cash);
-            request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+            request.Headers.Add("Api-Version: 2");
             request.ContentType = "application/json";
             request.Timeout = (int)TimeSpan.FromMinutes(3).TotalMilliseconds;
             var json = JsonConvert.SerializeObject(order, new JsonSerializerSettings
@@ -883,7 +883,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
 
                     var body = new BindRequest();
@@ -989,7 +989,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
 
                     var body = new BindRequest();
@@ -1073,7 +1073,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
                     var json = JsonConvert.SerializeObject(new { points = write_off_amount }, new JsonSerializerSettings
                     {
@@ -1139,7 +1139,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
                     var json = JsonConvert.SerializeObject(new { amount = sum }, new JsonSerializerSettings
                     {
@@ -1201,7 +1201,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
                     var json = JsonConvert.SerializeObject(
                         new {
@@ -1283,7 +1283,7 @@ namespace TalsaDex
                     request.Headers.Add("X-Merchant-ID: " + merchant_id);
                     request.Headers.Add("X-Store-ID: " + merchant_store);
                     request.Headers.Add("X-Cash-ID: " + merchant_cash);
-                    request.Headers.Add("Api-Version: {0}".Replace("{0}", 2.ToString()));
+                    request.Headers.Add("Api-Version: 2");
                     request.ContentType = "application/json";
 
                     var body = new GetCustomerInfoRequest();
