@@ -133,15 +133,15 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "CreateOrder");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
                     // A timeout is reported with a fixed message text. The original WebException
                     // is not attached as the inner exception.
-                    if ((ex as WebException).Status == WebExceptionStatus.Timeout)
+                    if (web.Status == WebExceptionStatus.Timeout)
                     {
                         throw new Exception("Время ожидания истекло");
                     }
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
                         var errorBody = new StreamReader(responseStream).ReadToEnd();
@@ -154,7 +154,7 @@ namespace TalsaDex
                         }
                     }
 
-                    HandleWebException(ex as WebException);
+                    HandleWebException(web);
                 }
                 // When HandleWebException returns without throwing, the original exception is
                 // rethrown unchanged. Deserialization and other non-web errors also leave through
@@ -201,13 +201,13 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "SendOrder");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    if ((ex as WebException).Status == WebExceptionStatus.Timeout)
+                    if (web.Status == WebExceptionStatus.Timeout)
                     {
                         throw new Exception("Время ожидания истекло");
                     }
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
                         var errorBody = new StreamReader(responseStream).ReadToEnd();
@@ -217,7 +217,7 @@ namespace TalsaDex
                         }
                     }
 
-                    HandleWebException(ex as WebException);
+                    HandleWebException(web);
                 }
                 throw;
             }
@@ -263,14 +263,14 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "SendAnonimusOrder");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    if ((ex as WebException).Status == WebExceptionStatus.Timeout)
+                    if (web.Status == WebExceptionStatus.Timeout)
                     {
                         throw new Exception("Время ожидания истекло");
                     }
                     // считывание тела ответа 
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
 
@@ -281,7 +281,7 @@ namespace TalsaDex
                         }
                     }
 
-                    HandleWebException(ex as WebException);
+                    HandleWebException(web);
                 }
                 throw;
             }
@@ -387,9 +387,9 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "GetOrder");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     // нет обработки HandleWebException
                     if (responseStream != null && throw_exception)
                     {
@@ -458,9 +458,9 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "ReverseOrder");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
                         throw new Exception(new StreamReader(responseStream).ReadToEnd());
@@ -509,14 +509,14 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "Refund");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
                         throw new Exception(new StreamReader(responseStream).ReadToEnd());
                     }
-                    HandleWebException(ex as WebException);
+                    HandleWebException(web);
                 }
                 throw;
             }
@@ -559,14 +559,14 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(UpdateQr));
-                    if (ex is WebException)
+                    if (ex is WebException web)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             new StreamReader(responseStream).ReadToEnd();
                         }
-                        HandleWebException(ex as WebException);
+                        HandleWebException(web);
                     }
                 }
 
@@ -608,14 +608,14 @@ namespace TalsaDex
             catch (Exception ex)
             {
                 log("Error. " + ex.ToString(), "OnRefreshTimeout");
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
                         new StreamReader(responseStream).ReadToEnd();
                     }
-                    HandleWebException(ex as WebException);
+                    HandleWebException(web);
                 }
             }
         }
@@ -662,14 +662,14 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(FiscalCheckOrderPrint));
-                    if (ex is WebException)
+                    if (ex is WebException web)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             new StreamReader(responseStream).ReadToEnd();
                         }
-                        HandleWebException(ex as WebException);
+                        HandleWebException(web);
                     }
                     return false;
                 }
@@ -843,11 +843,9 @@ namespace TalsaDex
             {
                 log("Error. " + ex.ToString(), "Update");
 
-                if (ex is WebException)
+                if (ex is WebException web)
                 {
-                    var status = (ex as WebException).Status;
-
-                    var responseStream = (ex as WebException).Response?.GetResponseStream();
+                    var responseStream = web.Response?.GetResponseStream();
                     if (responseStream != null)
                     {
 
@@ -926,9 +924,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1022,9 +1020,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(GetCustomerMultiBindings));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1095,9 +1093,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(SetWriteOffAmount));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1160,9 +1158,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(MarkClosed));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1228,9 +1226,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error: " + ex.ToString(), nameof(LoyaltyMultiCalculations));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1310,9 +1308,9 @@ namespace TalsaDex
                 catch (Exception ex)
                 {
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
-                    if ((ex as WebException)?.Response != null)
+                    if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = (ex as WebException).Response?.GetResponseStream();
+                        var responseStream = web.Response?.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
