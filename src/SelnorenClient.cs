@@ -145,13 +145,10 @@ namespace TalsaDex
                     if (responseStream != null)
                     {
                         var errorBody = new StreamReader(responseStream).ReadToEnd();
-                        // Contains("") is true for any string, so any readable error body becomes
+                        // Any error body that can be read is thrown as
                         // the exception message. HandleWebException is therefore reached only when
                         // the failed response had no body.
-                        if (errorBody.Contains(""))
-                        {
-                            throw new Exception(errorBody);
-                        }
+                        throw new Exception(errorBody);
                     }
 
                     HandleWebException(web);
@@ -211,10 +208,7 @@ namespace TalsaDex
                     if (responseStream != null)
                     {
                         var errorBody = new StreamReader(responseStream).ReadToEnd();
-                        if (errorBody.Contains(""))
-                        {
-                            throw new Exception(errorBody);
-                        }
+                        throw new Exception(errorBody);
                     }
 
                     HandleWebException(web);
@@ -275,10 +269,7 @@ namespace TalsaDex
                     {
 
                         var result = new StreamReader(responseStream).ReadToEnd(); log(result, "SendAnonimusOrder");
-                        if (result.Contains(""))
-                        {
-                            throw new Exception(result);
-                        }
+                        throw new Exception(result);
                     }
 
                     HandleWebException(web);
