@@ -1,6 +1,6 @@
 # Stand-in for the HTTPS loyalty service that SelnorenClient (src/SelnorenClient.cs) calls; not part
 # of the library. Only the routes the client calls, working on what they are sent; state lives in
-# memory for one run. See shared/stub-service.md. Port: LOYALTY_STUB_PORT (default 5443).
+# memory for one run. Port: LOYALTY_STUB_PORT (default 5443).
 import json
 import os
 import re

@@ -9,7 +9,7 @@ using Xunit;
 namespace TalsaDex.Tests
 {
     /// <summary>
-    /// Each job of SelnorenClient against the stand-in service (stubs/), which test.sh starts.
+    /// Each call of SelnorenClient against the stand-in service (stubs/), which test.sh starts.
     /// </summary>
     public class SelnorenClientTests
     {
