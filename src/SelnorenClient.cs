@@ -917,7 +917,7 @@ namespace TalsaDex
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1013,7 +1013,7 @@ namespace TalsaDex
                     log("Error. " + ex.ToString(), nameof(GetCustomerMultiBindings));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1086,7 +1086,7 @@ namespace TalsaDex
                     log("Error: " + ex.ToString(), nameof(SetWriteOffAmount));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1151,7 +1151,7 @@ namespace TalsaDex
                     log("Error: " + ex.ToString(), nameof(MarkClosed));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1219,7 +1219,7 @@ namespace TalsaDex
                     log("Error: " + ex.ToString(), nameof(LoyaltyMultiCalculations));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
@@ -1301,7 +1301,7 @@ namespace TalsaDex
                     log("Error. " + ex.ToString(), nameof(BindCustomer));
                     if (ex is WebException web && web.Response != null)
                     {
-                        var responseStream = web.Response?.GetResponseStream();
+                        var responseStream = web.Response.GetResponseStream();
                         if (responseStream != null)
                         {
                             message = new StreamReader(responseStream).ReadToEnd();
